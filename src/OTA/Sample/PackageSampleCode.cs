@@ -48,7 +48,7 @@ namespace OTA.Sample
             string sourceDir = @"D:\TestFolder\hy\sue-demo-test\";
             string outputPath = @"D:\TestFolder\";
             string packageType = "Acronis";
-            string innerZipFilePath = outputPath + "\\" + packageType + ".zip";
+            string innerZipFilePath = Path.Combine(outputPath, packageType + ".zip");
             bool successed = false;
 
             DeployInfo di = new DeployInfo();

@@ -75,7 +75,7 @@ namespace Selnovia.OTA.PackagerDaemon
         {
             bool successed = false;
             string msg = string.Empty;
-            string innerZipFilePath = outputPath + "\\" + packageType + ".zip";
+            string innerZipFilePath = System.IO.Path.Combine(outputPath, packageType + ".zip");
 
             CreatePackageProgress = progress;
             curPercent = 0;
@@ -92,7 +92,7 @@ namespace Selnovia.OTA.PackagerDaemon
 
             if (successed)
             {
-                string deployXmlFilePath = outputPath + "\\Deploy.xml";
+                string deployXmlFilePath = System.IO.Path.Combine(outputPath, "Deploy.xml");
                 try
                 {
                     curPercent = 2;
@@ -142,7 +142,7 @@ namespace Selnovia.OTA.PackagerDaemon
         {
             bool successed = false;
             string msg = string.Empty;
-            string innerZipFilePath = outputPath + "\\" + packageType + ".zip";
+            string innerZipFilePath = System.IO.Path.Combine(outputPath, packageType + ".zip");
 
             CreatePackageProgress = progress;
             curPercent = 0;
@@ -159,7 +159,7 @@ namespace Selnovia.OTA.PackagerDaemon
 
             if (successed)
             {
-                string deployXmlFilePath = outputPath + "\\Deploy.xml";
+                string deployXmlFilePath = System.IO.Path.Combine(outputPath, "Deploy.xml");
                 try
                 {
                     curPercent = 2;
@@ -246,8 +246,8 @@ namespace Selnovia.OTA.PackagerDaemon
 
             if (successed)
             {
-                string tmpPackage = outputPath + "\\" + pi.packageType + "-Ultimate.zip";
-                string packageXmlFilePath = outputPath + "\\PackageInfo.xml";
+                string tmpPackage = System.IO.Path.Combine(outputPath, pi.packageType + "-Ultimate.zip");
+                string packageXmlFilePath = System.IO.Path.Combine(outputPath, "PackageInfo.xml");
                 try
                 {
                     curPercent = 2;
@@ -263,8 +263,8 @@ namespace Selnovia.OTA.PackagerDaemon
                     curPercent = 89;
                     UpdateProgress(progress, "Get MD5...");
                     string md5 = DataSecurity.getFileMD5(tmpPackage);
-                    string finalPackage = outputPath + "\\" + pi.packageType
-                        + "-v" + pi.version + "-" + md5 + ".zip";
+                    string finalPackage = System.IO.Path.Combine(outputPath, pi.packageType
+                        + "-v" + pi.version + "-" + md5 + ".zip");
                     curPercent = 99;
                     UpdateProgress(progress, "Rename the ultimate package...");
                     System.IO.File.Move(tmpPackage, finalPackage);

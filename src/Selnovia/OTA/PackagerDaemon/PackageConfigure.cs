@@ -53,7 +53,7 @@ namespace Selnovia.OTA.PackagerDaemon
 
             if (content != null)
             {
-                StreamWriter writer = File.CreateText(outputPath + "\\PackageInfo.xml");
+                StreamWriter writer = File.CreateText(Path.Combine(outputPath, "PackageInfo.xml"));
                 writer.Write(content);
                 writer.Close();
                 successed = true;
@@ -106,7 +106,7 @@ namespace Selnovia.OTA.PackagerDaemon
 
             if (content != null)
             {
-                StreamWriter writer = File.CreateText(outputPath + "\\Deploy.xml");
+                StreamWriter writer = File.CreateText(Path.Combine(outputPath, "Deploy.xml"));
                 writer.Write(content);
                 writer.Close();
                 successed = true;

@@ -10,8 +10,8 @@ namespace OTA.Tests
         [Fact]
         public void InstanceZipsUnderFoldersWithPasswordAndReportsProgress()
         {
-            string src = Path.Combine(SampleFiles.Folder(), "src");
-            string zipPath = Path.Combine(src, "..", "out.zip");
+            string dir = SampleFiles.Folder();
+            string src = Path.Combine(dir, "src"), zipPath = Path.Combine(dir, "out.zip");
             List<ProgressInfo> events = new List<ProgressInfo>();
             using (FileZip fileZip = new FileZip())
             {

@@ -21,7 +21,7 @@ namespace OTA.Util.Security
                 for (int i = 0; i < length; i++)
                 {
                     rng.GetBytes(buffer);
-                    passwd[i] = (char)('!' + BitConverter.ToUInt32(buffer, 0) % ('~' - '!')); // any visiable char
+                    passwd[i] = (char)('!' + BitConverter.ToUInt32(buffer, 0) % ('~' - '!' + 1)); // any visiable char
                 }
             }
             return new string(passwd);
@@ -73,7 +73,7 @@ namespace OTA.Util.Security
                             cStream.Write(inputByteArray, 0, inputByteArray.Length);
                             cStream.FlushFinalBlock();
                             cStream.Close();
-                            resultString = Encoding.UTF8.GetString(mStream.ToArray());
+                            resultString = Encoding.UTF8.GetString(mStream.ToArray()).TrimEnd('\0');
                         }
                     }
                 }

@@ -221,7 +221,7 @@ namespace OTA.Util.Zip
 
             else if (e.EventType == Ionic.Zip.ZipProgressEventType.Saving_EntryBytesRead)
             {
-                if (justHadByteUpdate)
+                if (justHadByteUpdate && !Console.IsOutputRedirected)
                     Console.SetCursorPosition(0, Console.CursorTop);
                 Console.Write("     {0}/{1} ({2:N0}%)",
                     e.BytesTransferred, e.TotalBytesToTransfer, e.BytesTransferred / (0.01 * e.TotalBytesToTransfer));

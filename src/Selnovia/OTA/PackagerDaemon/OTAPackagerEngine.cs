@@ -87,7 +87,7 @@ namespace Selnovia.OTA.PackagerDaemon
             // create the random password every time
             curPercent = 1;
             UpdateProgress(progress, "Generate random password...");
-            zipPassword = DataSecurity.randomPassword(8);
+            zipPassword = DataSecurity.randomPassword(passwdLen);
 
 
             if (successed)
@@ -154,7 +154,7 @@ namespace Selnovia.OTA.PackagerDaemon
             // create the random password every time
             curPercent = 1;
             UpdateProgress(progress, "Generate random password...");
-            zipPassword = DataSecurity.randomPassword(8);
+            zipPassword = DataSecurity.randomPassword(passwdLen);
 
 
             if (successed)

@@ -35,17 +35,16 @@ namespace Selnovia.OTA.PackagerDaemon
         {
             if (pi.EventType == ZipEventType.Saving_BeforeWriteEntry)
             {
-                int ee = (int)(98 * pi.CompletedTasks / pi.TotalTasks);
-                curPercent = 2 + ee;
+                curPercent = 2 + 98 * pi.CompletedTasks / pi.TotalTasks;
                 UpdateProgress(CreatePackageProgress, "Compress " + pi.CurrentEntry.FileName + "...");
             }
             else if (pi.EventType == ZipEventType.Saving_EntryBytesRead)
             {
                 int childTask = pi.CompletedTasks;
                 int totalTask = pi.TotalTasks;
-                long tt = pi.CurrentEntry.CompressedSize;
-                long ct = pi.CurrentEntry.TotalSize;
-                int prc = 98 * childTask / totalTask + (int)(98 * tt / ct / totalTask);
+                long compressedSize = pi.CurrentEntry.CompressedSize;
+                long totalSize = pi.CurrentEntry.TotalSize;
+                int prc = 98 * childTask / totalTask + (int)(98 * compressedSize / totalSize / totalTask);
                 curPercent = 2 + prc;
                 UpdateProgress(CreatePackageProgress, "Compress " + pi.CurrentEntry.FileName + "...");
             }
@@ -194,17 +193,16 @@ namespace Selnovia.OTA.PackagerDaemon
         {
             if (pi.EventType == ZipEventType.Saving_BeforeWriteEntry)
             {
-                int ee = (int)(87 * pi.CompletedTasks / pi.TotalTasks);
-                curPercent = 2 + ee;
+                curPercent = 2 + 87 * pi.CompletedTasks / pi.TotalTasks;
                 UpdateProgress(CreatePackageProgress, "Compress " + pi.CurrentEntry.FileName + "...");
             }
             else if (pi.EventType == ZipEventType.Saving_EntryBytesRead)
             {
                 int childTask = pi.CompletedTasks;
                 int totalTask = pi.TotalTasks;
-                long tt = pi.CurrentEntry.CompressedSize;
-                long ct = pi.CurrentEntry.TotalSize;
-                int prc = 87 * childTask / totalTask + (int)(87 * tt / ct / totalTask);
+                long compressedSize = pi.CurrentEntry.CompressedSize;
+                long totalSize = pi.CurrentEntry.TotalSize;
+                int prc = 87 * childTask / totalTask + (int)(87 * compressedSize / totalSize / totalTask);
                 curPercent = 2 + prc;
                 UpdateProgress(CreatePackageProgress, "Compress " + pi.CurrentEntry.FileName + "...");
             }
